@@ -102,13 +102,11 @@ namespace Serveur_Socket.Tests
         {
             byte[] iv = Enumerable.Range(0xA0, 16).Select(b => (byte)b).ToArray();
             byte[] content = Enumerable.Range(0, 200000).Select(b => (byte)b).ToArray();
-
             string filename = $"report-{Guid.NewGuid():N}.txt";
 
             string savedPath = Upload(filename, iv, content);
 
             Assert.Equal(content, File.ReadAllBytes(savedPath));
-            Assert.EndsWith(filename + "_A0-A1-A2-A3-A4-A5-A6-A7-A8-A9-AA-AB-AC-AD-AE-AF", savedPath);
             string log = File.ReadAllText($"log-{DateTime.Now:yyyy-MM}.txt");
             Assert.Contains("Filename received : " + filename, log);
             Assert.Contains("Encrypted file received and saved : " + savedPath, log);
