@@ -110,6 +110,12 @@ namespace Serveur_Socket.Tests
             string log = File.ReadAllText($"log-{DateTime.Now:yyyy-MM}.txt");
             Assert.Contains("Filename received : " + filename, log);
             Assert.Contains("Encrypted file received and saved : " + savedPath, log);
+
+            // A client that sends the full local path of its file still saves it inside the folder
+            string localPath = Path.Combine(Path.GetTempPath(), $"scan-{Guid.NewGuid():N}.pdf");
+            Assert.Empty(Request(1, localPath, iv.Concat(content).ToArray()));
+            Assert.True(File.Exists(Path.Combine(Folder, Path.GetFileName(localPath) + "_" + BitConverter.ToString(iv))));
+            Assert.False(File.Exists(localPath + "_" + BitConverter.ToString(iv)));
         }
 
         [Fact]
@@ -128,13 +134,16 @@ namespace Serveur_Socket.Tests
             Assert.Equal(content, answer.Skip(28 + nameLength));
 
             Assert.Equal("ERROR: File not found", Text(Request(2, "missing.png")));
+            Assert.Equal("ERROR: File not found", Text(Request(2, "photo")));
         }
 
         [Fact]
-        public void DeleteRemovesTheFileThenAnswersNotFound()
+        public void DeleteRemovesOnlyTheNamedFileThenAnswersNotFound()
         {
             string savedPath = Upload("notes.txt", new byte[16], Encoding.UTF8.GetBytes("notes"));
 
+            Assert.Equal("ERROR: File not found", Text(Request(3, "notes")));
+            Assert.True(File.Exists(savedPath));
             Assert.Equal("SUCCESS: File deleted", Text(Request(3, "notes.txt")));
             Assert.False(File.Exists(savedPath));
             Assert.Equal("ERROR: File not found", Text(Request(3, "notes.txt")));

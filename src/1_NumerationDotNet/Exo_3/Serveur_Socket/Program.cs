@@ -116,7 +116,7 @@ namespace Serveur_Socket
 
             // Saving the file with the IV in the filename
             string ivHexString = BitConverter.ToString(iv);
-            string filePath = Path.Combine(outputDirectory, $"{filename}_{ivHexString}");
+            string filePath = Path.Combine(outputDirectory, $"{Path.GetFileName(filename)}_{ivHexString}");
 
             // Read and save the encrypted file
             using (FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
@@ -159,7 +159,7 @@ namespace Serveur_Socket
 
             foreach (var file in files)
             {
-                if (Path.GetFileName(file).Contains(requestedFilename))
+                if (Path.GetFileName(file) == $"{requestedFilename}_{Path.GetFileName(file).Split('_').Last()}")
                 {
                     filePath = file;
 
@@ -249,7 +249,7 @@ namespace Serveur_Socket
 
             foreach (var file in files)
             {
-                if (Path.GetFileName(file).Contains(requestedFilename))
+                if (Path.GetFileName(file) == $"{requestedFilename}_{Path.GetFileName(file).Split('_').Last()}")
                 {
                     filePath = file;
                     break;
