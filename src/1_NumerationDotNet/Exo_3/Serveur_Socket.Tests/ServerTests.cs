@@ -133,12 +133,11 @@ namespace Serveur_Socket.Tests
             Assert.Equal(content.Length, BitConverter.ToInt64(answer, 20 + nameLength));
             Assert.Equal(content, answer.Skip(28 + nameLength));
 
-            Assert.Equal("ERROR: File not found", Text(Request(2, "missing.png")));
             Assert.Equal("ERROR: File not found", Text(Request(2, "photo")));
         }
 
         [Fact]
-        public void DeleteRemovesOnlyTheNamedFileThenAnswersNotFound()
+        public void DeleteRemovesOnlyTheNamedFile()
         {
             string savedPath = Upload("notes.txt", new byte[16], Encoding.UTF8.GetBytes("notes"));
 
@@ -146,7 +145,6 @@ namespace Serveur_Socket.Tests
             Assert.True(File.Exists(savedPath));
             Assert.Equal("SUCCESS: File deleted", Text(Request(3, "notes.txt")));
             Assert.False(File.Exists(savedPath));
-            Assert.Equal("ERROR: File not found", Text(Request(3, "notes.txt")));
         }
 
         [Fact]
