@@ -200,13 +200,13 @@ namespace Serveur_Socket
             netStream.Write(ivBytes, 0, 16);
 
             // Send back the file size
-            FileInfo fileInfo = new FileInfo(filePath!);
+            FileInfo fileInfo = new FileInfo(filePath);
             byte[] fileSizeBytes = BitConverter.GetBytes(fileInfo.Length);
             netStream.Write(fileSizeBytes, 0, 8);
             netStream.Flush();
 
             // Send back the encrypted file content
-            using (FileStream fileStream = new FileStream(filePath!, FileMode.Open, FileAccess.Read))
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 byte[] buffer = new byte[81920];
                 int bytesRead;
